@@ -1,0 +1,5 @@
+public class TableListItem {
+	public string itemName;
+	public int pos;
+	public int score;
+}
