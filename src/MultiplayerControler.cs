@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 public class MultiplayerControler : MonoBehaviour {
 
@@ -203,7 +204,7 @@ public class MultiplayerControler : MonoBehaviour {
 		InitCandie (candieID,xPos, yPos, zPos ,objName);
 		
 		//send candie data to all
-		string dataPacket = "2;"+xPos+";"+yPos+";"+zPos+";"+candieID+";"+objName;
+		string dataPacket = "2;"+xPos.ToString (CultureInfo.InvariantCulture)+";"+yPos.ToString (CultureInfo.InvariantCulture)+";"+zPos.ToString (CultureInfo.InvariantCulture)+";"+candieID+";"+objName;
 
 		mainObj.SendMessage("sendDataToAllWithId",dataPacket);
 
@@ -276,7 +277,7 @@ public class MultiplayerControler : MonoBehaviour {
 
 			tDist=Vector3.Distance(player.transform.localPosition,o.transform.localPosition);
 			if(tDist<=maxDistanceToCandie){
-				string dataPacket = "3;"+o.transform.localPosition.x+";"+o.transform.localPosition.y+";"+o.transform.localPosition.z+";"+o.name;
+				string dataPacket = "3;"+o.transform.localPosition.x.ToString (CultureInfo.InvariantCulture)+";"+o.transform.localPosition.y.ToString (CultureInfo.InvariantCulture)+";"+o.transform.localPosition.z.ToString (CultureInfo.InvariantCulture)+";"+o.name;
 				
 				mainObj.SendMessage("sendDataToAllWithId",dataPacket);
 				
@@ -335,7 +336,7 @@ public class MultiplayerControler : MonoBehaviour {
 		if(player==null)
 			return;
 		
-		String dataPacket = "0;" + player.transform.localPosition.x + ";" + player.transform.localPosition.y + ";" + player.transform.localPosition.z + ";" + playerScore + ";" + playerAnimID;
+		String dataPacket = "0;" + player.transform.localPosition.x.ToString (CultureInfo.InvariantCulture) + ";" + player.transform.localPosition.y.ToString (CultureInfo.InvariantCulture) + ";" + player.transform.localPosition.z.ToString (CultureInfo.InvariantCulture) + ";" + playerScore + ";" + playerAnimID;
 
 		mainObj.SendMessage("sendDataToAllWithId",dataPacket);
 		
@@ -346,7 +347,7 @@ public class MultiplayerControler : MonoBehaviour {
 		if(player==null)
 			return;
 		
-		String dataPacket = "1;" + player.transform.localRotation.eulerAngles.x + ";" + player.transform.localRotation.eulerAngles.y + ";" + player.transform.localRotation.eulerAngles.z;
+		String dataPacket = "1;" + player.transform.localRotation.eulerAngles.x.ToString (CultureInfo.InvariantCulture) + ";" + player.transform.localRotation.eulerAngles.y.ToString (CultureInfo.InvariantCulture) + ";" + player.transform.localRotation.eulerAngles.z.ToString (CultureInfo.InvariantCulture);
 
 		mainObj.SendMessage("sendDataToAllWithId",dataPacket);
 	
@@ -386,7 +387,7 @@ public class MultiplayerControler : MonoBehaviour {
 						if(!tTran.gameObject.activeSelf){
 							tTran.gameObject.SetActive(true);
 						}
-						Vector3 tPos = new Vector3 (float.Parse (receivedData [2]),float.Parse (receivedData [3]) , float.Parse (receivedData [4]));
+						Vector3 tPos = new Vector3 (float.Parse (receivedData [2], CultureInfo.InvariantCulture),float.Parse (receivedData [3], CultureInfo.InvariantCulture) , float.Parse (receivedData [4], CultureInfo.InvariantCulture));
 						(tTran.GetComponent ("EnemyManager") as EnemyManager).destPos = tPos;
 						(tTran.GetComponent ("EnemyManager") as EnemyManager).score = int.Parse(receivedData[5]);
 						(tTran.GetComponent ("EnemyManager") as EnemyManager).setNewAnimation(int.Parse(receivedData[6]));
@@ -395,14 +396,14 @@ public class MultiplayerControler : MonoBehaviour {
 					if (receivedData [1] == "1" && receivedData.Length >= 5) {
 						
 						Quaternion tRot = Quaternion.identity;
-						tRot.eulerAngles=new Vector3 (float.Parse (receivedData [2]), float.Parse (receivedData [3]), float.Parse (receivedData [4]));
+						tRot.eulerAngles=new Vector3 (float.Parse (receivedData [2], CultureInfo.InvariantCulture), float.Parse (receivedData [3], CultureInfo.InvariantCulture), float.Parse (receivedData [4], CultureInfo.InvariantCulture));
 						(tTran.GetComponent ("EnemyManager") as EnemyManager).destRotation = tRot;
 					}
 
 					if(receivedData[1]=="2" && receivedData.Length >= 7){
 						int candieID = int.Parse(receivedData[5]);
 						if(candieID >= 0 && candieID < candiesPrefab.Length){
-							InitCandie(candieID,float.Parse(receivedData[2]), float.Parse(receivedData[3]), float.Parse(receivedData[4]) ,receivedData[6]);
+							InitCandie(candieID,float.Parse(receivedData[2], CultureInfo.InvariantCulture), float.Parse(receivedData[3], CultureInfo.InvariantCulture), float.Parse(receivedData[4], CultureInfo.InvariantCulture) ,receivedData[6]);
 						}
 					}
 
@@ -429,7 +430,7 @@ public class MultiplayerControler : MonoBehaviour {
 
 	Transform getEnemy (string id){
 		
-		GameObject tOb = GameObject.Find("Enemy"+id);
+		Transform tOb = enemiesRoot.Find("Enemy"+id);
 		Transform ret = null;
 		
 		if(tOb!=null){

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,7 +8,8 @@ using System.Text;
 using UnityEngine;
 using Xunit;
 
-// The game as the start builds it, stepped and typed to as a player would, with a peer on a loopback port of its own.
+// The game as the start builds it, stepped and typed to as a player would, with a peer on a loopback port of its own,
+// on a device whose culture writes decimals with a comma.
 public class GameTests : IDisposable {
 	const int port = 25101;
 	StringWriter console = new StringWriter ();
@@ -16,6 +18,7 @@ public class GameTests : IDisposable {
 
 	public GameTests (){
 		PlayerPrefs.path = Path.GetTempFileName ();
+		CultureInfo.CurrentCulture = new CultureInfo ("de-DE");
 		Console.SetOut (console);
 		peer.Client.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 		peer.Client.Bind (new IPEndPoint (IPAddress.Any, port));
@@ -103,17 +106,20 @@ public class GameTests : IDisposable {
 		run (10);
 		string[] packets = sent ();
 		Assert.Contains (mc.id + ";0;1;0.32;20;0;4", packets);
-		Assert.Contains (mc.id + ";1;0;" + mc.player.transform.eulerAngles.y + ";0", packets);
+		Assert.Contains (mc.id + ";1;0;" + mc.player.transform.eulerAngles.y.ToString (CultureInfo.InvariantCulture) + ";0", packets);
 		Assert.Contains (mc.id + ";6;0;Ann", packets);
 	}
 
 	[Fact]
 	public void receivesEnemiesAndCandies (){
 		enterName ("Ann");
-		send ("77;0;1;0;5;3;2");
+		send ("77;0;1.5;0;5;3;2");
 		send ("77;6;3;Zed");
 		EnemyManager enemy = mc.enemiesRoot.Find ("Enemy77").GetComponent<EnemyManager> ();
-		Assert.Equal ("(1.0, 0.0, 5.0) 3 Zed", enemy.transform.position + " " + enemy.score + " " + enemy.enemyName);
+		Assert.Equal (new Vector3 (1.5f, 0, 5) + " 3 Zed", enemy.transform.position + " " + enemy.score + " " + enemy.enemyName);
+		enemy.gameObject.SetActive (false);
+		send ("77;0;2;0;5;4;2");
+		Assert.Equal ("True 4", enemy.gameObject.activeSelf + " " + enemy.score);
 		Assert.Single (sent (), m => m.Split (';')[1] == "2");
 		Assert.Equal (1, mc.candiesRoot.childCount);
 		send ("77;2;0;1;40;1;Zed_c1");
