@@ -32,6 +32,9 @@ public class GameTests : IDisposable {
 	void start (){
 		Application.LoadLevel ("MultiplayerScene");
 		GameObject.Find ("Main").GetComponent<NetworkControler> ().port = port;
+		//off the candies' strip, so that none is picked up by chance
+		Engine.step (0.04f);
+		Engine.type ("move 9 0");
 		mc = GameObject.Find ("Main").GetComponent<MultiplayerControler> ();
 	}
 
