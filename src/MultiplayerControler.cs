@@ -430,12 +430,7 @@ public class MultiplayerControler : MonoBehaviour {
 
 	Transform getEnemy (string id){
 		
-		Transform tOb = enemiesRoot.Find("Enemy"+id);
-		Transform ret = null;
-		
-		if(tOb!=null){
-			ret = tOb.transform;
-		}
+		Transform ret = enemiesRoot.Find("Enemy"+id);
 		
 		if (ret == null && !isEnemyAdded("Enemy"+id)) {
 			enemyNames.Add("Enemy"+id);
